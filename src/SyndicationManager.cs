@@ -7,6 +7,7 @@ using System.Threading;
 
 using log4net;
 
+using JalraNo.Feedsource.Model;
 using JalraNo.Feedsource.Model.Entities;
 using JalraNo.Feedsource.Model.FileSystemEvents;
 using JalraNo.Feedsource.Provider.Win32;

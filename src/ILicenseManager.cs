@@ -1,0 +1,11 @@
+using System;
+
+namespace JalraNo.Feedsource.Provider
+{
+    public interface ILicenseManager
+    {
+        bool IsLicenseValid();
+
+        DateTime GetLicenseExiry();
+    }
+}
