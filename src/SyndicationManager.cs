@@ -314,25 +314,28 @@ namespace JalraNo.Feedsource.Provider
         }
 
         /// <summary>
-        /// Runs on the watcher's callback threads; the queue has no lock and is read at the same
-        /// time by the worker thread.
+        /// Runs on the watcher's callback threads, several at a time, while the worker thread reads
+        /// the queue, so both take its lock.
         /// </summary>
         private void QueueFileSystemChangedEvent(FileSystemWatcher sender, FileSystemEventArgs e)
         {
             try
             {
-                _work.Enqueue(new FileSystemChangedEventArgs(sender, e));
+                lock (_work)
+                {
+                    _work.Enqueue(new FileSystemChangedEventArgs(sender, e));
 
-                // The worker is created lazily on the first event, so a service that sees no
-                // events never starts one.
-                if (_worker == null)
-                {
-                    _worker = new Thread(ProcessFileSystemChangedEvent);
-                    _worker.Start();
-                }
-                else if (_worker.ThreadState == ThreadState.WaitSleepJoin)
-                {
-                    _waitHandle.Set();
+                    // The worker is created lazily on the first event, so a service that sees no
+                    // events never starts one.
+                    if (_worker == null)
+                    {
+                        _worker = new Thread(ProcessFileSystemChangedEvent);
+                        _worker.Start();
+                    }
+                    else if (_worker.ThreadState == ThreadState.WaitSleepJoin)
+                    {
+                        _waitHandle.Set();
+                    }
                 }
             }
             catch (Exception ex)
@@ -362,8 +365,12 @@ namespace JalraNo.Feedsource.Provider
                 {
                     if (_work.Count > 0)
                     {
-                        // Dequeue is not synchronised with Enqueue on the watcher threads.
-                        var changed = _work.Dequeue();
+                        FileSystemChangedEventArgs changed;
+
+                        lock (_work)
+                        {
+                            changed = _work.Dequeue();
+                        }
 
                         if (changed != null)
                         {

@@ -46,9 +46,13 @@ namespace JalraNo.Feedsource.Provider.Tests
                 service.Client.UpdateFolder(new SyndicatedFolderWrapper() { Path = watched, Enabled = true, IncludeCreated = true, IncludeDeleted = true, IncludeSubfolders = true, Filter = "*.txt", RecentItems = 2 });
                 service.CreateUntilRecorded(watched, "probe.txt");
 
-                File.WriteAllText(Path.Combine(watched, "a.txt"), "a");
+                // Mono raises each watcher event on a thread-pool thread of its own, so changes made
+                // at once may be recorded in any order: each waits for the one before it.
                 File.WriteAllText(Path.Combine(watched, "skip.log"), "b");
+                File.WriteAllText(Path.Combine(watched, "a.txt"), "a");
+                Service.Eventually(() => service.Items(watched).First() == "Created a.txt");
                 File.WriteAllText(Path.Combine(watched, "sub", "c.txt"), "c");
+                Service.Eventually(() => service.Items(watched).First() == "Created c.txt");
                 File.Delete(Path.Combine(watched, "a.txt"));
 
                 Service.Eventually(() => service.Items(watched).First() == "Deleted a.txt");
@@ -76,8 +80,6 @@ namespace JalraNo.Feedsource.Provider.Tests
                 service.CreateUntilRecorded(included, "p.txt");
                 service.CreateUntilRecorded(excluded, "p.log");
 
-                // The unfiltered folder comes last, so once its changes are recorded the others'
-                // have passed the service's single worker too.
                 foreach (var folder in new[] { included, excluded, unfiltered })
                 {
                     File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
@@ -85,9 +87,10 @@ namespace JalraNo.Feedsource.Provider.Tests
                     File.WriteAllText(Path.Combine(folder, "c.log"), "c");
                 }
 
-                Service.Eventually(() => AfterProbe(service, unfiltered).Length == 3);
-                Assert.Equal(new[] { "Created a.txt" }, AfterProbe(service, included));
-                Assert.Equal(new[] { "Created c.log" }, AfterProbe(service, excluded));
+                // Waits for the changes each folder keeps; those its filter drops were made with them.
+                Service.Eventually(() => WithoutProbes(service, unfiltered).Length == 3 && WithoutProbes(service, included).Any() && WithoutProbes(service, excluded).Any());
+                Assert.Equal(new[] { "Created a.txt" }, WithoutProbes(service, included));
+                Assert.Equal(new[] { "Created c.log" }, WithoutProbes(service, excluded));
             }
         }
 
@@ -114,9 +117,9 @@ namespace JalraNo.Feedsource.Provider.Tests
             }
         }
 
-        private static string[] AfterProbe(Service service, string folder)
+        private static string[] WithoutProbes(Service service, string folder)
         {
-            return service.Items(folder).TakeWhile(i => !i.StartsWith("Created p.")).ToArray();
+            return service.Items(folder).Where(i => !i.StartsWith("Created p.")).ToArray();
         }
     }
 }
