@@ -46,8 +46,8 @@ namespace JalraNo.Feedsource.Provider
         }
 
         /// <summary>
-        /// Starts as false, so Stop does its work even if Start was never called; the broker checks
-        /// this to decide whether to call Start.
+        /// Starts as true, as nothing is watched until Start; the broker checks this to decide
+        /// whether to call Start.
         /// </summary>
         public bool Stopped
         {
@@ -71,6 +71,7 @@ namespace JalraNo.Feedsource.Provider
                 // loop checks the queue again before blocking.
                 _waitHandle = new AutoResetEvent(true);
                 _manager = new FileSystemEventManager();
+                Stopped = true;
             }
             catch (Exception ex)
             {
@@ -123,11 +124,16 @@ namespace JalraNo.Feedsource.Provider
                         Log.Debug("Disposing _watchers");
                     }
 
-                    // Watchers are disposed here but stay in _watchers, so a later Start adds new
-                    // watchers beside the disposed ones.
-                    foreach (var watcher in _watchers)
+                    // Watchers are disposed and leave _watchers, so a later Start adds new watchers
+                    // to an empty list.
+                    lock (_watchers)
                     {
-                        DisposeWatcher(watcher);
+                        foreach (var watcher in _watchers)
+                        {
+                            DisposeWatcher(watcher);
+                        }
+
+                        _watchers.Clear();
                     }
 
                     if (_worker != null)
@@ -187,7 +193,10 @@ namespace JalraNo.Feedsource.Provider
                     Log.Debug(string.Format("Removing FileSystemWatcher for {0}", watcher.Path));
                 }
 
-                _watchers.Remove(watcher);
+                lock (_watchers)
+                {
+                    _watchers.Remove(watcher);
+                }
             }
         }
 
@@ -274,9 +283,12 @@ namespace JalraNo.Feedsource.Provider
                         watcher.InternalBufferSize = 32768;
                         watcher.EnableRaisingEvents = true;
 
-                        // Reached from thread-pool threads and used by Stop, UpdateFolder and
-                        // RemoveFolder with no lock around the list.
-                        _watchers.Add(watcher);
+                        // Reached from thread-pool threads while Stop, UpdateFolder and RemoveFolder
+                        // use the list, so each takes its lock.
+                        lock (_watchers)
+                        {
+                            _watchers.Add(watcher);
+                        }
                     }
                     else if (Log.IsErrorEnabled)
                     {
@@ -326,13 +338,15 @@ namespace JalraNo.Feedsource.Provider
                     _work.Enqueue(new FileSystemChangedEventArgs(sender, e));
 
                     // The worker is created lazily on the first event, so a service that sees no
-                    // events never starts one.
-                    if (_worker == null)
+                    // events never starts one, and again after it has stopped. A running worker is
+                    // signalled even between its empty check and its WaitOne, which then returns.
+                    if (_worker == null || !_worker.IsAlive)
                     {
+                        _stop = false;
                         _worker = new Thread(ProcessFileSystemChangedEvent);
                         _worker.Start();
                     }
-                    else if (_worker.ThreadState == ThreadState.WaitSleepJoin)
+                    else
                     {
                         _waitHandle.Set();
                     }
@@ -348,8 +362,8 @@ namespace JalraNo.Feedsource.Provider
         }
         
         /// <summary>
-        /// Static and never reset, so once the worker stops through an interrupt or an error, a new
-        /// worker thread would leave its loop at once.
+        /// Set when the worker stops through an interrupt or an error, and reset before a new
+        /// worker starts.
         /// </summary>
         private static bool _stop = false;
         /// <summary>
@@ -401,9 +415,9 @@ namespace JalraNo.Feedsource.Provider
             }
             catch (Exception ex)
             {
-                if (Log.IsDebugEnabled)
+                if (Log.IsErrorEnabled)
                 {
-                    Log.Debug("_worker error", ex);
+                    Log.Error("_worker error", ex);
                 }
 
                 _stop = true;
@@ -468,7 +482,7 @@ namespace JalraNo.Feedsource.Provider
 
         /// <summary>
         /// Folders are matched by path without regard to case, not by Id, so an update that sends a
-        /// known Id with a new path creates a second folder.
+        /// known Id with a new path creates a second folder, under a new Id.
         /// </summary>
         public void UpdateFolder(SyndicatedFolderWrapper folder)
         {
@@ -484,7 +498,12 @@ namespace JalraNo.Feedsource.Provider
 
                 // Assumes one watcher per path; the first match is replaced and any extra ones are
                 // left running.
-                var existingWatcher = _watchers.Where(w => w.Path.Equals(folder.Path, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                FileSystemWatcher existingWatcher;
+
+                lock (_watchers)
+                {
+                    existingWatcher = _watchers.Where(w => w.Path.Equals(folder.Path, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                }
 
                 // Dispose and remove the existing watcher
                 // to allow a new watcher to be created with the update settings
@@ -514,11 +533,11 @@ namespace JalraNo.Feedsource.Provider
                     Log.Debug(string.Format("Creating {0}", folder.Path));
                 }
 
-                // Keeps the client's Id when one is given so the client can refer to the new
-                // folder by it; an empty Guid gets a fresh one.
+                // Keeps the client's Id when one is given and no folder holds it, so the client can
+                // refer to the new folder by it; an empty or taken Id gets a fresh one.
                 existing = new Folder()
                 {
-                    FolderId = folder.Id != Guid.Empty ? folder.Id : Guid.NewGuid(),
+                    FolderId = folder.Id != Guid.Empty && !_manager.Folders.Any(f => f.FolderId == folder.Id) ? folder.Id : Guid.NewGuid(),
                     Path = folder.Path,
                     Enabled = folder.Enabled,
                     Filter = folder.Filter,
@@ -557,7 +576,12 @@ namespace JalraNo.Feedsource.Provider
 
                 // The watcher is found by path without regard to case because watchers have no
                 // link to the folder's Id.
-                var watcher = _watchers.Where(w => w.Path.Equals(existing.Path, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                FileSystemWatcher watcher;
+
+                lock (_watchers)
+                {
+                    watcher = _watchers.Where(w => w.Path.Equals(existing.Path, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                }
 
                 // Dispose and remove the existing watcher
                 if (watcher != null)

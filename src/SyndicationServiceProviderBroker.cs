@@ -19,10 +19,11 @@ namespace JalraNo.Feedsource.Provider
     {
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static SyndicationServiceProviderBroker _instance;
+        private static readonly object _instanceSync = new object();
 
         /// <summary>
-        /// The lazy singleton has no lock, so concurrent first sessions may each build a broker;
-        /// each registers its own host handlers.
+        /// The lazy singleton is built under a lock, so concurrent first sessions share one broker
+        /// and its host handlers.
         /// </summary>
         public static SyndicationServiceProviderBroker Instance
         {
@@ -33,14 +34,17 @@ namespace JalraNo.Feedsource.Provider
                     Log.Debug("Checking _instance");
                 }
 
-                if (_instance == null)
+                lock (_instanceSync)
                 {
-                    if (Log.IsDebugEnabled)
+                    if (_instance == null)
                     {
-                        Log.Debug("_instance was null");
-                    }
+                        if (Log.IsDebugEnabled)
+                        {
+                            Log.Debug("_instance was null");
+                        }
 
-                    _instance = new SyndicationServiceProviderBroker();
+                        _instance = new SyndicationServiceProviderBroker();
+                    }
                 }
 
                 if (Log.IsDebugEnabled)
@@ -85,8 +89,8 @@ namespace JalraNo.Feedsource.Provider
                 _licenseManager = LicenseManager.Instance;
                 _syndicationManager = SyndicationManager.Instance;
 
-                // Stopped starts false, so on first use Start is skipped; watchers begin only once
-                // the manager has been stopped.
+                // Stopped starts true, so the manager is started on first use unless its host has
+                // started it already.
                 if (_syndicationManager.Stopped)
                 {
                     _syndicationManager.Start();   

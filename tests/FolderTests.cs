@@ -28,6 +28,12 @@ namespace JalraNo.Feedsource.Provider.Tests
                 Assert.Equal(saved.Id, updated.Id);
                 Assert.Equal(7, updated.RecentItems);
 
+                // A known Id sent with a new path saves a second folder, under an Id of its own.
+                var moved = Service.NewFolder();
+                service.Client.UpdateFolder(new SyndicatedFolderWrapper() { Id = saved.Id, Path = moved, RecentItems = 5 });
+                Assert.NotEqual(saved.Id, service.Client.GetFolders(false).Single(f => f.Path == moved).Id);
+                Assert.Equal(path, service.Client.GetFolder(saved.Id).Path);
+
                 service.Client.RemoveFolder(Guid.NewGuid());
                 Assert.NotNull(service.Client.GetFolder(saved.Id));
                 service.Client.RemoveFolder(saved.Id);
