@@ -126,7 +126,7 @@ namespace JalraNo.Feedsource.Provider
         {
             if (Log.IsDebugEnabled)
             {
-                Log.Debug(string.Format("ServiceHostClosing()"));
+                Log.Debug("ServiceHostClosing()");
             }
 
             if (!_syndicationManager.Stopped)
@@ -139,7 +139,7 @@ namespace JalraNo.Feedsource.Provider
         {
             if (Log.IsDebugEnabled)
             {
-                Log.Debug(string.Format("ServiceHostFaulted()"));
+                Log.Debug("ServiceHostFaulted()");
             }
 
             if (!_syndicationManager.Stopped)
