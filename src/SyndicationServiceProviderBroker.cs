@@ -100,7 +100,7 @@ namespace JalraNo.Feedsource.Provider
             {
                 if (Log.IsErrorEnabled)
                 {
-                    Log.Error("Error instantiating SensorServiceProviderBroker", ex);
+                    Log.Error("Error instantiating SyndicationServiceProviderBroker", ex);
                 }
 
                 throw;
