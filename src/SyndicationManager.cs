@@ -459,7 +459,7 @@ namespace JalraNo.Feedsource.Provider
             var shares = Network.SharedFolders;
             var folders = new List<SyndicatedFolderWrapper>();
 
-            folders.AddRange(_manager.Folders.Select(f => new SyndicatedFolderWrapper(f, populateFolderItems) { IsCustom = !shares.Select(s => s.Path).Contains(f.Path, StringComparer.OrdinalIgnoreCase) }).ToList());
+            folders.AddRange(_manager.Folders.Select(f => new SyndicatedFolderWrapper(f, populateFolderItems) { IsCustom = !shares.Select(s => s.Path).Contains(f.Path, StringComparer.OrdinalIgnoreCase) }));
             folders.AddRange(shares.Where(s => !folders.Select(f => f.Path).Contains(s.Path, StringComparer.OrdinalIgnoreCase)).Select(s => new SyndicatedFolderWrapper(s, populateFolderItems)));
 
             // OrderBy here is case-sensitive, unlike the matching above.
